@@ -245,7 +245,7 @@ namespace DordaTra.SyncTargets {
         private string GetFilePath(string fullPath) {
             // The relative path must not start with a separator, or Path.Combine would ignore the
             // root.
-            return Path.Combine(Target.LocalPath, fullPath.Replace('/', '\\'));
+            return Path.Combine(Target.LocalPath, fullPath.Replace('/', Path.DirectorySeparatorChar));
         }
 
         private bool IsFileExecute(string file) {
