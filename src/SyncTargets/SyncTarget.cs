@@ -13,6 +13,8 @@ namespace DordaTra.SyncTargets {
                 return new SyncTargetFile(configuration, isSource, clean.Uri);
             if (target.Scheme == Uri.UriSchemeFtp)
                 return new SyncTargetFtp(configuration, isSource, clean.Uri);
+            if (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps)
+                return new SyncTargetHttp(configuration, isSource, clean.Uri);
             throw new ArgumentException("Target '" + target + "' is not a supported URI scheme.",
                                         "target");
         }
