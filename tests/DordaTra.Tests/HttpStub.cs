@@ -1,20 +1,21 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 
 namespace DordaTra.Tests {
 	/// <summary>
 	/// Runs stubs/httpserver.py on a free loopback port, serving a folder, until disposed.
 	/// </summary>
 	internal sealed class HttpStub : IDisposable {
-		public readonly string Root = TestFiles.Folder();
-		public readonly int Port = FreePort();
+		public readonly string Root;
+		public readonly int Port = TestFiles.FreePort();
 		private readonly Process Server;
 
-		public HttpStub() {
+		public HttpStub() : this(TestFiles.Folder()) {
+		}
+
+		public HttpStub(string root) {
+			Root = root;
 			string repository = AppContext.BaseDirectory;
 			while (!File.Exists(Path.Combine(repository, "stubs", "httpserver.py")))
 				repository = Path.GetDirectoryName(repository.TrimEnd('/'));
@@ -23,27 +24,7 @@ namespace DordaTra.Tests {
 			start.ArgumentList.Add(Root);
 			start.ArgumentList.Add(Port.ToString());
 			Server = Process.Start(start);
-			WaitForPort(Port);
-		}
-
-		public static int FreePort() {
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
-
-		public static void WaitForPort(int port) {
-			for (int tries = 0; ; tries++) {
-				try {
-					using (new TcpClient("127.0.0.1", port))
-						return;
-				}
-				catch (SocketException) when (tries < 100) {
-					Thread.Sleep(100);
-				}
-			}
+			TestFiles.WaitForPort(Port);
 		}
 
 		public string Url(string route) {

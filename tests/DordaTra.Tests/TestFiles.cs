@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 
 namespace DordaTra.Tests {
 	/// <summary>
-	/// Temporary folders and configuration files for the tests.
+	/// Temporary folders, configuration files and loopback ports for the tests.
 	/// </summary>
 	internal static class TestFiles {
 		public static string Folder() {
@@ -21,6 +24,26 @@ namespace DordaTra.Tests {
 		public static void Write(string root, string path, string contents) {
 			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, path)));
 			File.WriteAllText(Path.Combine(root, path), contents);
+		}
+
+		public static int FreePort() {
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		public static void WaitForPort(int port) {
+			for (int tries = 0; ; tries++) {
+				try {
+					using (new TcpClient("127.0.0.1", port))
+						return;
+				}
+				catch (SocketException) when (tries < 100) {
+					Thread.Sleep(100);
+				}
+			}
 		}
 	}
 }
