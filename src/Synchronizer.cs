@@ -46,8 +46,7 @@ namespace DordaTra {
 				if (match == null) {
 					if (Add(item) && item.Directory)
 						SyncFolder(item, item, true);
-				}
-				else if (item.Directory)
+				} else if (item.Directory)
 					SyncFolder(item, match, false);
 				// Remote listings carry whole seconds, so a smaller difference is no change.
 				else if (Math.Abs((item.Modified - match.Modified).TotalSeconds) >= 1)
@@ -139,8 +138,7 @@ namespace DordaTra {
 			try {
 				action();
 				success = true;
-			}
-			catch (Exception e) {
+			} catch (Exception e) {
 				Console.WriteLine(e.Message);
 			}
 			OnItemSynced(new SyncItemEventArgs(item, changeType, success));

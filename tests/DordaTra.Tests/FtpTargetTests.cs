@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using DordaTra.SyncTargets;
 using Xunit;
 
@@ -51,16 +49,11 @@ namespace DordaTra.Tests {
 					File.Delete(Path.Combine(source, "old.txt"));
 
 					string[] expected = { "after.txt", "new.txt" };
-					Stopwatch clock = Stopwatch.StartNew();
-					while (!Directory.GetFiles(server.Root).Select(Path.GetFileName).OrderBy(n => n).SequenceEqual(expected) && clock.Elapsed.TotalSeconds < 15) {
-						Thread.Sleep(200);
-						synchronizer.ApplyChanges();
-					}
+					TestFiles.ApplyUntil(synchronizer, () => Directory.GetFiles(server.Root).Select(Path.GetFileName).OrderBy(n => n).SequenceEqual(expected));
 					Assert.Equal(expected, Directory.GetFiles(server.Root).Select(Path.GetFileName).OrderBy(n => n));
 					Assert.Equal("renamed", File.ReadAllText(Path.Combine(server.Root, "after.txt")));
 					Assert.Equal("created", File.ReadAllText(Path.Combine(server.Root, "new.txt")));
-				}
-				finally {
+				} finally {
 					sourceTarget.Disconnect();
 				}
 			}

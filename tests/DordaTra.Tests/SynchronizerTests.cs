@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using DordaTra.SyncTargets;
 using Xunit;
 
@@ -55,15 +53,10 @@ namespace DordaTra.Tests {
 				TestFiles.Write(source, "new.txt", "new");
 				TestFiles.Write(source, "old.txt", "changed");
 
-				Stopwatch clock = Stopwatch.StartNew();
-				while (!(Read(destination, "new.txt") == "new" && Read(destination, "old.txt") == "changed") && clock.Elapsed.TotalSeconds < 15) {
-					Thread.Sleep(200);
-					synchronizer.ApplyChanges();
-				}
+				TestFiles.ApplyUntil(synchronizer, () => Read(destination, "new.txt") == "new" && Read(destination, "old.txt") == "changed");
 				Assert.Equal("new", Read(destination, "new.txt"));
 				Assert.Equal("changed", Read(destination, "old.txt"));
-			}
-			finally {
+			} finally {
 				sourceTarget.Disconnect();
 			}
 		}
@@ -79,8 +72,7 @@ namespace DordaTra.Tests {
 			Console.SetOut(output);
 			try {
 				Assert.Equal(1, Program.Main(new[] { "DordaTra.ini", "/tmp" }));
-			}
-			finally {
+			} finally {
 				Console.SetOut(console);
 			}
 			Assert.Contains("Usage: DordaTra <configuration.ini> <source-uri> <destination-uri>", output.ToString());

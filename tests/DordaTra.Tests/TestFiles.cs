@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -39,10 +40,21 @@ namespace DordaTra.Tests {
 				try {
 					using (new TcpClient("127.0.0.1", port))
 						return;
-				}
-				catch (SocketException) when (tries < 100) {
+				} catch (SocketException) when (tries < 100) {
 					Thread.Sleep(100);
 				}
+			}
+		}
+	
+		/// <summary>
+		/// Applies the source's changes until done() holds, for 15 seconds at most: the watcher
+		/// delivers its events in its own time.
+		/// </summary>
+		public static void ApplyUntil(Synchronizer synchronizer, Func<bool> done) {
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!done() && clock.Elapsed.TotalSeconds < 15) {
+				Thread.Sleep(200);
+				synchronizer.ApplyChanges();
 			}
 		}
 	}
