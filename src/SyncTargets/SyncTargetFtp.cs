@@ -86,9 +86,9 @@ namespace DordaTra.SyncTargets {
 				using (var strmReader = new StreamReader(response.GetResponseStream())) {
 					while (!strmReader.EndOfStream) {
 						String line = strmReader.ReadLine();
-						// Assumes fixed-width Unix LIST output where the name always starts at
-						// column 55; shorter lines throw.
-						String name = line.Substring(55);
+						// The name is what follows the eighth column of Unix LIST output; lines
+						// with fewer columns throw.
+						String name = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries)[8];
 						if (name == ".") { return new SyncItem("", "", ParseUnixMode(line.Substring(0, 10))); } // Root
 					}
 				}
@@ -117,7 +117,7 @@ namespace DordaTra.SyncTargets {
 						if (rfolder)               name = name.Substring(0, name.Length-1);
 						// Folders get the constructor without a time, so Directory is true and
 						// Modified is MinValue.
-						if (name == shortName || name == ".") { if (rfolder) return new SyncItem(name, fullPath, mode); else return new SyncItem(name, fullPath, mode, time); }
+						if (name == shortName || name == ".") { if (rfolder) return new SyncItem(shortName, fullPath, mode); else return new SyncItem(shortName, fullPath, mode, time); }
 					}
 				}
 			} else {
@@ -152,7 +152,7 @@ namespace DordaTra.SyncTargets {
 					using (var strmReader = new StreamReader(response.GetResponseStream())) {
 						while (!strmReader.EndOfStream) {
 							String line = strmReader.ReadLine();
-							String name = line.Substring(55);
+							String name = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries)[8];
 							if (name == ".")  { continue; } // Skip pass-by
 							if (name == "..") { continue; } // Skip parent
 							// A leading "d" in the permission column marks a folder.
@@ -221,7 +221,7 @@ namespace DordaTra.SyncTargets {
 				using (var strmReader = new StreamReader(response.GetResponseStream())) {
 					while (!strmReader.EndOfStream) {
 						String line = strmReader.ReadLine();
-						String name = line.Substring(55);
+						String name = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries)[8];
 						if (name == ".")  { continue; } // Skip pass-by
 						if (name == "..") { continue; } // Skip parent
 						// Folders are removed from flist here, so flist ends up holding only the
@@ -301,8 +301,8 @@ namespace DordaTra.SyncTargets {
 							// gives about Bandwidth bytes per second. For example, 50000 gives
 							// 5000-byte chunks.
 							byte[] buffer = new byte[Bandwidth / 10];
-							while (cl.Position < cl.Length) {
-								int  last = cl.Read(buffer, 0, buffer.Length);
+							int    last;
+							while ((last = cl.Read(buffer, 0, buffer.Length)) > 0) {
 								int  skip = 0;
 								// For text types, every CR byte is dropped, which turns CRLF into
 								// LF.

@@ -170,10 +170,10 @@ namespace DordaTra.SyncTargets
 
                                     if (isDirectory)
                                     {
-                                        return new SyncItem(name, fullPath, mode);
+                                        return new SyncItem(getname, fullPath, mode);
                                     }
 
-                                    return new SyncItem(name, fullPath, mode, modified);
+                                    return new SyncItem(getname, fullPath, mode, modified);
                                 }
                             }
                         }

@@ -24,8 +24,12 @@ namespace DordaTra.Tests {
 				Assert.Equal("below", File.ReadAllText(Path.Combine(server.Root, "sub/b.txt")));
 
 				TestFiles.Write(server.Root, "sub/extra.txt", "server only");
+				using (FileStream large = File.Create(Path.Combine(server.Root, "large.bin"))) {
+					large.SetLength(100000000); // a size wider than the listing's usual column
+				}
 				synchronizer.Sync();
 				Assert.False(File.Exists(Path.Combine(server.Root, "sub/extra.txt")));
+				Assert.False(File.Exists(Path.Combine(server.Root, "large.bin")));
 
 				File.SetUnixFileMode(Path.Combine(server.Root, "a.txt"), UnixFileMode.UserRead | UnixFileMode.UserWrite);
 				Assert.Equal(384u, destination.GetChildItems(destination.GetRootItem()).Single(i => i.Name == "a.txt").Mode);
@@ -72,8 +76,8 @@ namespace DordaTra.Tests {
 				TestFiles.Write(source, "sub/b.txt", "below");
 				File.SetLastWriteTimeUtc(Path.Combine(source, "sub/b.txt"), new DateTime(2001, 2, 3, 4, 5, 6, 789, DateTimeKind.Utc));
 				var events = new List<SyncItemEventArgs>();
-				Synchronizer synchronizer = new Synchronizer(SyncTarget.Get(configuration, true, new Uri(source)),
-				                                             SyncTarget.Get(configuration, false, server.Uri));
+				ISyncTarget destination = SyncTarget.Get(configuration, false, server.Uri);
+				Synchronizer synchronizer = new Synchronizer(SyncTarget.Get(configuration, true, new Uri(source)), destination);
 				synchronizer.ItemSynced += (sender, e) => events.Add(e);
 
 				synchronizer.Sync();
@@ -82,6 +86,7 @@ namespace DordaTra.Tests {
 					Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(source, path)), File.GetLastWriteTimeUtc(Path.Combine(server.Root, path)), TimeSpan.FromMilliseconds(1));
 					Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead, File.GetUnixFileMode(Path.Combine(server.Root, path)));
 				}
+				Assert.Equal("sub", destination.GetItem("sub").Name);
 
 				events.Clear();
 				synchronizer.Sync();
@@ -91,8 +96,9 @@ namespace DordaTra.Tests {
 
 		[Fact]
 		public void ThrottledUploadDropsCarriageReturnsOfTextFilesOnly() {
-			using (FtpServer server = new FtpServer()) {
-				IniFile configuration = TestFiles.Configuration(Modes + "[ftp]\nbandwidth = 100000\nfiletypestext = .txt\n");
+			using (FtpServer server = new FtpServer())
+			using (HttpStub stub = new HttpStub()) {
+				IniFile configuration = TestFiles.Configuration(Modes + "[ftp]\nbandwidth = 100000\nfiletypestext = .txt\n" + stub.Section("source:http"));
 				string source = TestFiles.Folder();
 				TestFiles.Write(source, "lines.txt", "one\r\ntwo\r\n");
 				byte[] binary = Enumerable.Range(0, 25000).Select(i => (byte)(i % 7 == 0 ? '\r' : i)).ToArray();
@@ -102,6 +108,10 @@ namespace DordaTra.Tests {
 
 				Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(server.Root, "lines.txt")));
 				Assert.Equal(binary, File.ReadAllBytes(Path.Combine(server.Root, "data.bin")));
+
+				TestFiles.Write(stub.Root, "served.txt", "three\r\n");
+				new Synchronizer(SyncTarget.Get(configuration, true, new Uri(stub.Url(""))), SyncTarget.Get(configuration, false, server.Uri)).Sync();
+				Assert.Equal("three\n", File.ReadAllText(Path.Combine(server.Root, "served.txt")));
 			}
 		}
 	}

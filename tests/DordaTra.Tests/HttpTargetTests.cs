@@ -28,6 +28,7 @@ namespace DordaTra.Tests {
 				Assert.Equal("top", File.ReadAllText(Path.Combine(stub.Root, "a.txt")));
 				Assert.Equal("below", File.ReadAllText(Path.Combine(stub.Root, "sub/b.txt")));
 				Assert.Equal(416u, destination.GetChildItems(destination.GetRootItem()).Single(i => i.Name == "a.txt").Mode);
+				Assert.Equal("sub", destination.GetItem("sub").Name);
 
 				events.Clear();
 				synchronizer.Sync();
