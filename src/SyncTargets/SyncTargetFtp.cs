@@ -328,7 +328,7 @@ namespace DordaTra.SyncTargets {
 				if (MTimeURL != null) {
 					// The modification time is sent as Unix seconds, because the upload itself
 					// sets the server's time to now.
-					HttpWebRequest arequest       = (HttpWebRequest)WebRequest.Create(MTimeURL.Replace("$path", Uri.EscapeDataString(item.FullPath)).Replace("$mtime", (item.Modified - UnixEpoch).TotalSeconds.ToString()));
+					HttpWebRequest arequest       = (HttpWebRequest)WebRequest.Create(MTimeURL.Replace("$path", Uri.EscapeDataString(item.FullPath)).Replace("$mtime", (item.Modified - UnixEpoch).TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 					arequest.UserAgent            = "MIVOTRO/DirectorySync";
 					using (WebResponse response = arequest.GetResponse()) { }
 				}

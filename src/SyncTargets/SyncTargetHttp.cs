@@ -287,10 +287,10 @@ namespace DordaTra.SyncTargets
 
         public void SetItemContents(SyncItem item, Stream contents)
         {
-            // $mtime is filled with seconds since 1970 as a double in the current culture's
-            // format, so it may carry a fraction and a locale-specific decimal separator. $mode is
+            // $mtime is filled with seconds since 1970 as a double in the invariant culture's
+            // format, so it may carry a fraction after a "." decimal separator. $mode is
             // filled with the mode in octal, so 420 becomes "644", and $type is "f" for files.
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetURL.Replace("$path", Uri.EscapeDataString(item.FullPath)).Replace("$mtime", (item.Modified - UnixEpoch).TotalSeconds.ToString()).Replace("$mode", Convert.ToString(item.Mode, 8)).Replace("$type", "f"));
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetURL.Replace("$path", Uri.EscapeDataString(item.FullPath)).Replace("$mtime", (item.Modified - UnixEpoch).TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture)).Replace("$mode", Convert.ToString(item.Mode, 8)).Replace("$type", "f"));
             request.UserAgent = "MIVOTRO/DirectorySync";
             request.Method = "POST";
             request.ContentType = "application/octet-stream";
