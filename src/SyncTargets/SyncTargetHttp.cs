@@ -138,7 +138,7 @@ namespace DordaTra.SyncTargets
                     {
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(DirURL.Replace("$path", Uri.EscapeDataString(fullPath)));
                         request.UserAgent = "MIVOTRO/DirectorySync";
-                        using (WebResponse response = (WebResponse)request.GetResponse())
+                        using (WebResponse response = request.GetResponse())
                         {
                             using (var reader = new StreamReader(response.GetResponseStream()))
                             {
@@ -150,9 +150,8 @@ namespace DordaTra.SyncTargets
                                     // 62135596800 (the seconds from 0001-01-01 to 1970-01-01) and
                                     // multiplying by 10,000,000 gives .NET ticks. For example, 0
                                     // becomes 621355968000000000 ticks, which is midnight UTC on 1
-                                    // January 1970. The sum is done in long arithmetic before the
-                                    // cast.
-                                    var modified = new DateTimeOffset((long)(uint.Parse(fields[1]) + 62135596800) * 10000000, TimeSpan.Zero);
+                                    // January 1970. The sum is done in long arithmetic.
+                                    var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * 10000000, TimeSpan.Zero);
                                     var name = fields[2];
 
                                     var isDirectory = name.EndsWith("/");
@@ -202,7 +201,7 @@ namespace DordaTra.SyncTargets
                 // below with a trailing '/' added only when the container is not the root.
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(DirURL.Replace("$path", Uri.EscapeDataString(container.FullPath)));
                 request.UserAgent = "MIVOTRO/DirectorySync";
-                using (WebResponse response = (WebResponse)request.GetResponse())
+                using (WebResponse response = request.GetResponse())
                 {
                     using (var reader = new StreamReader(response.GetResponseStream()))
                     {
@@ -210,7 +209,7 @@ namespace DordaTra.SyncTargets
                         {
                             var fields = reader.ReadLine().Split(new[] { ' ' }, 3);
                             var mode = uint.Parse(fields[0]);
-                            var modified = new DateTimeOffset((long)(uint.Parse(fields[1]) + 62135596800) * 10000000, TimeSpan.Zero);
+                            var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * 10000000, TimeSpan.Zero);
                             var name = fields[2];
 
                             var isDirectory = name.EndsWith("/");
@@ -247,7 +246,7 @@ namespace DordaTra.SyncTargets
                 // $type is "d".
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetURL.Replace("$path", Uri.EscapeDataString(item.FullPath)).Replace("$mtime", "").Replace("$mode", Convert.ToString(item.Mode, 8)).Replace("$type", "d"));
                 request.UserAgent = "MIVOTRO/DirectorySync";
-                using ((WebResponse)request.GetResponse())
+                using (request.GetResponse())
                 {
                     // Nothing more required
                 }
@@ -264,7 +263,7 @@ namespace DordaTra.SyncTargets
             request.UserAgent = "MIVOTRO/DirectorySync";
             // The response is disposed at once only to free the connection. A failing status
             // raises a WebException from GetResponse.
-            using ((WebResponse)request.GetResponse())
+            using (request.GetResponse())
             {
                 // Nothing more required
             }
@@ -281,7 +280,7 @@ namespace DordaTra.SyncTargets
             request.UserAgent = "MIVOTRO/DirectorySync";
             // The response is not disposed here. The caller owns the returned stream and must
             // close it to release the connection.
-            var response = (WebResponse)request.GetResponse();
+            var response = request.GetResponse();
             return response.GetResponseStream();
         }
 
@@ -303,7 +302,7 @@ namespace DordaTra.SyncTargets
             {
                 contents.CopyTo(stream);
             }
-            using ((WebResponse)request.GetResponse())
+            using (request.GetResponse())
             {
                 // Nothing more required
             }
