@@ -111,7 +111,7 @@ namespace DordaTra.SyncTargets {
 						// Converts Unix seconds to ticks: 62135596800 is the number of seconds
 						// from 0001-01-01 to 1970-01-01, and 10,000,000 ticks make one second. For
 						// example, 0 becomes 1970-01-01 UTC.
-						DateTimeOffset time    = new DateTimeOffset((UInt32.Parse(seglist[1]) + 62135596800)*10000000, TimeSpan.Zero);
+						DateTimeOffset time    = new DateTimeOffset((UInt32.Parse(seglist[1]) + 62135596800)*TimeSpan.TicksPerSecond, TimeSpan.Zero);
 						String         name    = seglist[2];
 						bool           rfolder = name.EndsWith("/");
 						if (rfolder)               name = name.Substring(0, name.Length-1);
@@ -188,7 +188,7 @@ namespace DordaTra.SyncTargets {
 					while (!strmReader.EndOfStream) {
 						String[]       seglist = strmReader.ReadLine().Split(new[] { ' ' }, 3);
 						UInt32         mode    = UInt32.Parse(seglist[0]);
-						DateTimeOffset time    = new DateTimeOffset((UInt32.Parse(seglist[1]) + 62135596800)*10000000, TimeSpan.Zero);
+						DateTimeOffset time    = new DateTimeOffset((UInt32.Parse(seglist[1]) + 62135596800)*TimeSpan.TicksPerSecond, TimeSpan.Zero);
 						String         name    = seglist[2];
 						bool           rfolder = name.EndsWith("/");
 						if (rfolder)               name = name.Substring(0, name.Length-1);

@@ -151,7 +151,7 @@ namespace DordaTra.SyncTargets
                                     // multiplying by 10,000,000 gives .NET ticks. For example, 0
                                     // becomes 621355968000000000 ticks, which is midnight UTC on 1
                                     // January 1970. The sum is done in long arithmetic.
-                                    var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * 10000000, TimeSpan.Zero);
+                                    var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * TimeSpan.TicksPerSecond, TimeSpan.Zero);
                                     var name = fields[2];
 
                                     var isDirectory = name.EndsWith("/");
@@ -209,7 +209,7 @@ namespace DordaTra.SyncTargets
                         {
                             var fields = reader.ReadLine().Split(new[] { ' ' }, 3);
                             var mode = uint.Parse(fields[0]);
-                            var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * 10000000, TimeSpan.Zero);
+                            var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * TimeSpan.TicksPerSecond, TimeSpan.Zero);
                             var name = fields[2];
 
                             var isDirectory = name.EndsWith("/");
