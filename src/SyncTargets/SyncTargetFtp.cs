@@ -123,12 +123,12 @@ namespace DordaTra.SyncTargets {
 			} else {
 				// Lists the parent folder, because the item itself is found as an entry of its
 				// parent.
-				String tmpName = Target + String.Join("/", segments, 0, segments.Length - 1) + "/-a"; // Directory Listing
+				String listingUrl = Target + String.Join("/", segments, 0, segments.Length - 1) + "/-a"; // Directory Listing
 
 				// Check if it's there first
 				bool check = false;
 				try {
-					FtpWebRequest request = (FtpWebRequest)WebRequest.Create(tmpName);
+					FtpWebRequest request = (FtpWebRequest)WebRequest.Create(listingUrl);
 					request.Method        = WebRequestMethods.Ftp.ListDirectory;
 					using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
 					using (var strmReader = new StreamReader(response.GetResponseStream())) {
@@ -146,7 +146,7 @@ namespace DordaTra.SyncTargets {
 					SyncItem result = null;
 					UInt32   mode   = 0;
 
-					request        = (FtpWebRequest)WebRequest.Create(tmpName);
+					request        = (FtpWebRequest)WebRequest.Create(listingUrl);
 					request.Method = WebRequestMethods.Ftp.ListDirectoryDetails;
 					using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
 					using (var strmReader = new StreamReader(response.GetResponseStream())) {
@@ -199,9 +199,9 @@ namespace DordaTra.SyncTargets {
                     }
 				return resultList.ToArray();
 			} else {
-				String tmpName       = Target + container.FullPath + (container.FullPath.Length > 0 ? "/-a" : "-a");
+				String listingUrl    = Target + container.FullPath + (container.FullPath.Length > 0 ? "/-a" : "-a");
 				List<String> flist   = new List<String>();
-				FtpWebRequest request = (FtpWebRequest)WebRequest.Create(tmpName);
+				FtpWebRequest request = (FtpWebRequest)WebRequest.Create(listingUrl);
 				request.Method        = WebRequestMethods.Ftp.ListDirectory;
 				using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
 				using (var strmReader = new StreamReader(response.GetResponseStream())) {
@@ -215,7 +215,7 @@ namespace DordaTra.SyncTargets {
 			
 				List<SyncItem>            returnList = new List<SyncItem>(flist.Count);
 				Dictionary<String, UInt32> fileModes = new Dictionary<String, UInt32>(flist.Count);
-				request                      = (FtpWebRequest)WebRequest.Create(tmpName);
+				request                      = (FtpWebRequest)WebRequest.Create(listingUrl);
 				request.Method               = WebRequestMethods.Ftp.ListDirectoryDetails;
 				using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
 				using (var strmReader = new StreamReader(response.GetResponseStream())) {
@@ -276,10 +276,10 @@ namespace DordaTra.SyncTargets {
 		public void RenameChildItem(SyncItem oldItem, SyncItem newItem) {
 			// The "%2E/" prefix makes the path relative to the login folder. RenameTo takes only
 			// the new name, so the item stays in the same folder.
-			FtpWebRequest arequest = (FtpWebRequest)WebRequest.Create(Target + "%2E/" + Uri.EscapeDataString(oldItem.FullPath));
-			arequest.Method        = WebRequestMethods.Ftp.Rename;
-			arequest.RenameTo      = newItem.Name;
-			using (arequest.GetResponse()) { } // Ignored
+			FtpWebRequest request  = (FtpWebRequest)WebRequest.Create(Target + "%2E/" + Uri.EscapeDataString(oldItem.FullPath));
+			request.Method         = WebRequestMethods.Ftp.Rename;
+			request.RenameTo       = newItem.Name;
+			using (request.GetResponse()) { } // Ignored
 		}
 		public Stream GetItemContents(SyncItem item) {
 			if (item.Directory) { return null; }
@@ -292,17 +292,17 @@ namespace DordaTra.SyncTargets {
 		public void SetItemContents(SyncItem item, Stream contents) {
 			if (contents != null) {
 				// The contents stream is disposed here, so callers must not reuse it.
-				using (Stream cl = contents) {
+				using (Stream instream = contents) {
 					FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Target + Uri.EscapeDataString(item.FullPath));
 					request.Method        = WebRequestMethods.Ftp.UploadFile;
-					using (Stream cr = request.GetRequestStream()) {
+					using (Stream outstream = request.GetRequestStream()) {
 						if (Bandwidth > 0) {
 							// Sends a tenth of Bandwidth per chunk and then sleeps 100 ms, which
 							// gives about Bandwidth bytes per second. For example, 50000 gives
 							// 5000-byte chunks.
 							byte[] buffer = new byte[Bandwidth / 10];
 							int    last;
-							while ((last = cl.Read(buffer, 0, buffer.Length)) > 0) {
+							while ((last = instream.Read(buffer, 0, buffer.Length)) > 0) {
 								int  skip = 0;
 								// For text types, every CR byte is dropped, which turns CRLF into
 								// LF.
@@ -310,15 +310,15 @@ namespace DordaTra.SyncTargets {
 								// Bytes past last are stale data left from the previous read, so
 								// matches there are ignored.
 								while (find != -1 && find < last) {
-									cr.Write(buffer, skip, find - skip);
+									outstream.Write(buffer, skip, find - skip);
 									skip  = find+1;
 									find  = Array.IndexOf(buffer, (byte)'\r', skip);
 								}
-								if (skip < last) { cr.Write(buffer, skip, last-skip); }
+								if (skip < last) { outstream.Write(buffer, skip, last-skip); }
 								System.Threading.Thread.Sleep(1000/10);
 							}
 						} else {
-							cl.CopyTo(cr);
+							instream.CopyTo(outstream);
 						}
 					}
 					// Reading the response completes the upload on the server.
@@ -328,9 +328,9 @@ namespace DordaTra.SyncTargets {
 				if (MTimeURL != null) {
 					// The modification time is sent as Unix seconds, because the upload itself
 					// sets the server's time to now.
-					HttpWebRequest arequest       = (HttpWebRequest)WebRequest.Create(MTimeURL.Replace("$path", Uri.EscapeDataString(item.FullPath)).Replace("$mtime", (item.Modified - UnixEpoch).TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-					arequest.UserAgent            = "MIVOTRO/DirectorySync";
-					using (WebResponse response = arequest.GetResponse()) { }
+					HttpWebRequest request        = (HttpWebRequest)WebRequest.Create(MTimeURL.Replace("$path", Uri.EscapeDataString(item.FullPath)).Replace("$mtime", (item.Modified - UnixEpoch).TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+					request.UserAgent             = "MIVOTRO/DirectorySync";
+					using (WebResponse response = request.GetResponse()) { }
 				}
 			}
 

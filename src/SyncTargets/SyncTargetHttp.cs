@@ -132,7 +132,7 @@ namespace DordaTra.SyncTargets
                 // Paths use '/' as the separator, and the last segment is the name looked for in
                 // the listing.
                 var parts = fullPath.Split(new[] { '/' });
-                var getname = parts.Last();
+                var shortName = parts.Last();
                 {
                     if (DirURL != null)
                     {
@@ -162,17 +162,17 @@ namespace DordaTra.SyncTargets
                                     // The listing of a file path may return only the file's own
                                     // line or a "." line, so either entry is accepted as the item,
                                     // whichever comes first.
-                                    if (name != getname && name != ".")
+                                    if (name != shortName && name != ".")
                                     {
                                         continue;
                                     }
 
                                     if (isDirectory)
                                     {
-                                        return new SyncItem(getname, fullPath, mode);
+                                        return new SyncItem(shortName, fullPath, mode);
                                     }
 
-                                    return new SyncItem(getname, fullPath, mode, modified);
+                                    return new SyncItem(shortName, fullPath, mode, modified);
                                 }
                             }
                         }
