@@ -131,49 +131,46 @@ namespace DordaTra.SyncTargets
             {
                 // Paths use '/' as the separator, and the last segment is the name looked for in
                 // the listing.
-                var parts = fullPath.Split(new[] { '/' });
-                var shortName = parts.Last();
+                var shortName = fullPath.Split(new[] { '/' }).Last();
+                if (DirURL != null)
                 {
-                    if (DirURL != null)
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(DirURL.Replace("$path", Uri.EscapeDataString(fullPath)));
+                    request.UserAgent = "MIVOTRO/DirectorySync";
+                    using (WebResponse response = request.GetResponse())
                     {
-                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(DirURL.Replace("$path", Uri.EscapeDataString(fullPath)));
-                        request.UserAgent = "MIVOTRO/DirectorySync";
-                        using (WebResponse response = request.GetResponse())
+                        using (var reader = new StreamReader(response.GetResponseStream()))
                         {
-                            using (var reader = new StreamReader(response.GetResponseStream()))
+                            while (!reader.EndOfStream)
                             {
-                                while (!reader.EndOfStream)
+                                var fields = reader.ReadLine().Split(new[] { ' ' }, 3);
+                                var mode = uint.Parse(fields[0]);
+                                // The listing's second field is seconds since 1970; adding
+                                // 62135596800 (the seconds from 0001-01-01 to 1970-01-01) and
+                                // multiplying by 10,000,000 gives .NET ticks. For example, 0
+                                // becomes 621355968000000000 ticks, which is midnight UTC on 1
+                                // January 1970. The sum is done in long arithmetic.
+                                var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * TimeSpan.TicksPerSecond, TimeSpan.Zero);
+                                var name = fields[2];
+
+                                var isDirectory = name.EndsWith("/");
+                                if (isDirectory)
                                 {
-                                    var fields = reader.ReadLine().Split(new[] { ' ' }, 3);
-                                    var mode = uint.Parse(fields[0]);
-                                    // The listing's second field is seconds since 1970; adding
-                                    // 62135596800 (the seconds from 0001-01-01 to 1970-01-01) and
-                                    // multiplying by 10,000,000 gives .NET ticks. For example, 0
-                                    // becomes 621355968000000000 ticks, which is midnight UTC on 1
-                                    // January 1970. The sum is done in long arithmetic.
-                                    var modified = new DateTimeOffset((uint.Parse(fields[1]) + 62135596800) * TimeSpan.TicksPerSecond, TimeSpan.Zero);
-                                    var name = fields[2];
-
-                                    var isDirectory = name.EndsWith("/");
-                                    if (isDirectory)
-                                    {
-                                        name = name.Substring(0, name.Length - 1);
-                                    }
-                                    // The listing of a file path may return only the file's own
-                                    // line or a "." line, so either entry is accepted as the item,
-                                    // whichever comes first.
-                                    if (name != shortName && name != ".")
-                                    {
-                                        continue;
-                                    }
-
-                                    if (isDirectory)
-                                    {
-                                        return new SyncItem(shortName, fullPath, mode);
-                                    }
-
-                                    return new SyncItem(shortName, fullPath, mode, modified);
+                                    name = name.Substring(0, name.Length - 1);
                                 }
+                                // The listing of a file path may return only the file's own
+                                // line or a "." line, so either entry is accepted as the item,
+                                // whichever comes first.
+                                if (name != shortName && name != ".")
+                                {
+                                    continue;
+                                }
+
+                                if (isDirectory)
+                                {
+                                    return new SyncItem(shortName, fullPath, mode);
+                                }
+
+                                return new SyncItem(shortName, fullPath, mode, modified);
                             }
                         }
                     }
