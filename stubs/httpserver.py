@@ -6,7 +6,7 @@ Not part of the program: a small working replacement that serves one folder for 
 
 Routes; paths arrive escaped in the query parameter "path", and an empty path is the root:
   GET  /dir?path=P                          "<mode> <mtime> <name>" lines: "./" first and then
-                                            a line a child for a folder ("/" after a folder's
+                                            a line per child for a folder ("/" after a folder's
                                             name), the file's own line for a file
   GET  /get?path=P                          a file's bytes
   GET  /set?path=P&type=d&mode=M            makes a folder
